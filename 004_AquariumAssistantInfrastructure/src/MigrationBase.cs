@@ -399,14 +399,14 @@ namespace AquariumAssistant.Infrastructure
             bool isNullable = true,
             string? defaultValue = null,
             bool isPrimaryKey = false,
-            bool autoIncrement = false)
+            bool isAutoIncrement = false)
         {
             Name = name;
             Type = type;
             IsNullable = isNullable;
             DefaultValue = defaultValue;
             IsPrimaryKey = isPrimaryKey;
-            AutoIncrement = autoIncrement;
+            AutoIncrement = isAutoIncrement;
         }
 
         public override string ToString()

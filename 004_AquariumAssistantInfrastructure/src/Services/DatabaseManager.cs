@@ -1,5 +1,4 @@
 using AquariumAssistant.Domain.Entities;
-using AquariumAssistant.Domain.Interfaces;
 using AquariumAssistant.Infrastructure.Interfaces;
 using Dapper;
 using Microsoft.Data.Sqlite;

@@ -1,0 +1,8 @@
+namespace AquariumAssistant.Domain.Entities;
+
+public class Element
+{
+    public int Id { get; set; }
+    public string Symbol { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+}
