@@ -82,30 +82,8 @@ namespace AquariumAssistant.Presentation.Views
         #endregion
 
         #region Вычисления
-        /// <summary>
-        /// Remainders are in hundredths of the titrant. If either fails to parse, the default
-        /// result is returned. Example: GH 60 gives (1-0.6)*20 = 8.00, Ca 70 gives (1-0.7)*143 =
-        /// 42.90, and Mg = 8*4.36 - 42.9*0.61 = 8.71.
-        /// </summary>
-        private CalculationResult CalculateUfeResults()
-        {
-            var result = new CalculationResult();
-
-            if (!int.TryParse(ViewModel.GhTitrantRemainder, out var ghRemainder) ||
-                !int.TryParse(ViewModel.CaTitrantRemainder, out var caRemainder))
-                return result;
-
-            double delenie = ghRemainder / 100.0;
-            double delenieCa = caRemainder / 100.0;
-            // The high-hardness option doubles the GH factor.
-            double ukGh = ViewModel.IsHighHardness ? 40 : 20;
-
-            result.Gh = Math.Round((1 - delenie) * ukGh, 2);
-            result.Ca = Math.Round((1 - delenieCa) * 143, 2);
-            result.Mg = Math.Round(result.Gh * 4.36 - result.Ca * 0.61, 2);
-
-            return result;
-        }
+        private CalculationResult CalculateUfeResults() =>
+            UfeGhCaMgTestViewModel.Calculate(ViewModel.GhTitrantRemainder, ViewModel.CaTitrantRemainder, ViewModel.IsHighHardness);
         #endregion
 
         #region Обработчики событий
@@ -170,57 +148,8 @@ namespace AquariumAssistant.Presentation.Views
             ViewModel.CalculatedMg = results.Mg > 0 ? results.Mg.ToString("F2") : string.Empty;
         }
 
-        private List<WaterTestResult> GetDomainModels(int testSessionId)
-        {
-            var domainModels = new List<WaterTestResult>();
-            var results = CalculateUfeResults();
-
-            // With GH or Ca not positive, nothing is saved for either of them. Mg is not
-            // range-checked.
-            if (results.Gh <= 0 || results.Ca <= 0)
-                return domainModels;
-
-            // Test types are matched by a substring of Parameter, taking the first match in load
-            // order. A value whose type is not found is left out.
-            var ghTestType = _testTypes.FirstOrDefault(t => t.Parameter.Contains("GH") || t.Parameter.Contains("Общая"));
-            var caTestType = _testTypes.FirstOrDefault(t => t.Parameter.Contains("Ca") || t.Parameter.Contains("Кальций"));
-            var mgTestType = _testTypes.FirstOrDefault(t => t.Parameter.Contains("Mg") || t.Parameter.Contains("Магний"));
-
-            if (ghTestType != null)
-            {
-                domainModels.Add(new WaterTestResult
-                {
-                    TestSessionId = testSessionId,
-                    TestTypeId = ghTestType.Id,
-                    Value = results.Gh,
-                    TestType = ghTestType
-                });
-            }
-
-            if (caTestType != null)
-            {
-                domainModels.Add(new WaterTestResult
-                {
-                    TestSessionId = testSessionId,
-                    TestTypeId = caTestType.Id,
-                    Value = results.Ca,
-                    TestType = caTestType
-                });
-            }
-
-            if (mgTestType != null)
-            {
-                domainModels.Add(new WaterTestResult
-                {
-                    TestSessionId = testSessionId,
-                    TestTypeId = mgTestType.Id,
-                    Value = results.Mg,
-                    TestType = mgTestType
-                });
-            }
-
-            return domainModels;
-        }
+        private List<WaterTestResult> GetDomainModels(int testSessionId) =>
+            UfeGhCaMgTestViewModel.ToTestResults(CalculateUfeResults(), _testTypes, testSessionId);
         
         private async void SaveButton_Click(object sender, RoutedEventArgs e)
         {

@@ -183,18 +183,12 @@ namespace AquariumAssistant.Presentation.Views
                 return;
             }
 
-            // RangeInfo needs both bounds; e.g. min 6 and max 8 give "6 - 8 " followed by the
-            // unit, and a missing bound gives "Нет диапазона".
             var testResult = new WaterTestResultViewModel
             {
                 TestType = ViewModel.SelectedTestType,
                 Value = value,
                 TestTypeId = ViewModel.SelectedTestType.Id,
-                RangeInfo = ViewModel.SelectedTestType.RecommendedMin.HasValue &&
-                           ViewModel.SelectedTestType.RecommendedMax.HasValue
-                               ? $"{ViewModel.SelectedTestType.RecommendedMin} - " +
-                                 $"{ViewModel.SelectedTestType.RecommendedMax} {ViewModel.SelectedTestType.Unit}"
-                               : "Нет диапазона"
+                RangeInfo = WaterTestResultViewModel.DescribeRange(ViewModel.SelectedTestType)
             };
 
             ViewModel.TestResults.Add(testResult);
