@@ -48,8 +48,12 @@ namespace AquariumAssistant.Application
             services.AddScoped<IProfileRepository, ProfileRepository>();
 
 
-            // Updater
-            services.AddSingleton<AppUpdater>();
+            // Updater: its path is the last database's, empty when there is none
+            services.AddSingleton(provider =>
+            {
+                var dbManager = provider.GetRequiredService<IDatabaseManager>();
+                return new AppUpdater(dbManager, dbManager.GetLastDatabasePath() ?? string.Empty);
+            });
             
             // UseCases
             services.AddTransient<AquariumUseCases>();
