@@ -4,7 +4,7 @@ namespace AquariumAssistant.Presentation.ViewModels;
 /// A new instance starts with a 30 percent default water change, and Name and Description start
 /// empty rather than null.
 /// </summary>
-public class AquariumViewModel : ViewModelBase
+public class AquariumViewModel : System.ComponentModel.INotifyPropertyChanged
 {
     private int id;
     private string name = string.Empty;
@@ -47,5 +47,24 @@ public class AquariumViewModel : ViewModelBase
     {
         get => profileId;
         set => SetField(ref profileId, value);
+    }
+
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+    protected virtual void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
+    {
+        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+    }
+
+    /// <summary>
+    /// Returns false without raising PropertyChanged when the value is equal, so repeated sets of
+    /// the same value notify nothing. The result lets setters react only to a real change.
+    /// </summary>
+    protected bool SetField<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
+    {
+        if (System.Collections.Generic.EqualityComparer<T>.Default.Equals(field, value)) return false;
+        field = value;
+        OnPropertyChanged(propertyName);
+        return true;
     }
 }

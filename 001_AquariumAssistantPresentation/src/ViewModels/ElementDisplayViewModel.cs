@@ -4,7 +4,7 @@ namespace AquariumAssistant.Presentation.ViewModels;
 /// DisplayText joins the name and the symbol; e.g. Name "Iron" and Symbol "Fe" give "Iron (Fe)". A
 /// null or empty Symbol gives the name alone.
 /// </summary>
-public class ElementDisplayViewModel : ViewModelBase
+public class ElementDisplayViewModel : System.ComponentModel.INotifyPropertyChanged
 {
     private int _id;
     private string _symbol = string.Empty;
@@ -46,4 +46,19 @@ public class ElementDisplayViewModel : ViewModelBase
     /// Свойство для отображения в ComboBox
     /// </summary>
     public string DisplayText => string.IsNullOrEmpty(Symbol) ? Name : $"{Name} ({Symbol})";
+
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+    protected virtual void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
+    {
+        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+    }
+
+    protected bool SetField<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
+    {
+        if (System.Collections.Generic.EqualityComparer<T>.Default.Equals(field, value)) return false;
+        field = value;
+        OnPropertyChanged(propertyName);
+        return true;
+    }
 }

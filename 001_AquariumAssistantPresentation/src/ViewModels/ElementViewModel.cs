@@ -4,7 +4,7 @@ namespace AquariumAssistant.Presentation.ViewModels;
 /// Same fields as ElementDisplayViewModel but with no combined display text, so each setter
 /// notifies only its own property.
 /// </summary>
-public class ElementViewModel : ViewModelBase
+public class ElementViewModel : System.ComponentModel.INotifyPropertyChanged
 {
     private int _id;
     private string _symbol = string.Empty;
@@ -26,5 +26,23 @@ public class ElementViewModel : ViewModelBase
     {
         get => _name;
         set => SetField(ref _name, value);
+    }
+
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+    protected virtual void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
+    {
+        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+    }
+
+    /// <summary>
+    /// Setting an equal value is a no-op and raises nothing.
+    /// </summary>
+    protected bool SetField<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
+    {
+        if (System.Collections.Generic.EqualityComparer<T>.Default.Equals(field, value)) return false;
+        field = value;
+        OnPropertyChanged(propertyName);
+        return true;
     }
 }
