@@ -77,6 +77,9 @@ public class ReferenceListTests
         await fertilizers.AddComponentToFertilizer(id, new FertilizerComponent { ElementId = boron.Id, MgPerMl = 0.2 });
         var components = await fertilizers.GetFertilizerComponents(id);
         Assert.Equal(["B", "K"], components.Select(c => c.Element.Symbol).Order());
+        // The window's combo boxes find each stored element among those read by GetAllAsync.
+        var availableElements = new System.Collections.ObjectModel.ObservableCollection<Element>(await elements.GetAllAsync());
+        Assert.All((await fertilizers.GetAllFertilizers()).SelectMany(f => f.Components), c => Assert.Contains(c.Element, availableElements));
         await fertilizers.RemoveComponentFromFertilizer(components.Single(c => c.Element.Symbol == "B").Id);
         Assert.Single(await fertilizers.GetFertilizerComponents(id));
 

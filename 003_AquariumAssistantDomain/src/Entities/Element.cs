@@ -1,6 +1,6 @@
 namespace AquariumAssistant.Domain.Entities;
 
-public class Element
+public record Element
 {
     public int Id { get; set; }
     public string Symbol { get; set; } = string.Empty;
