@@ -45,6 +45,32 @@ public class DatabaseManagerTests
     }
 
     [Fact]
+    public async Task OpenMigratesEveryComponentOfAnOlderFile()
+    {
+        using var db = await TestDatabase.CreateAsync();
+        var fertilizers = await db.Get<FertilizerUseCases>().GetAllFertilizers();
+        var sulfate = fertilizers.Single(f => f.Name == "Сульфат калия (K₂SO₄)").Id;
+        var iron = fertilizers.Single(f => f.Name == "Хелат железа (Fe DTPA)").Id;
+        // The file as it was before the first migration: components name their element in text.
+        await db.QueryAsync<int>("""
+            DELETE FROM MigrationHistory WHERE Name = 'Migration_001_AddElementsTable';
+            DROP TABLE FertilizerComponents;
+            CREATE TABLE FertilizerComponents (Id INTEGER PRIMARY KEY AUTOINCREMENT, FertilizerId INTEGER NOT NULL,
+                ElementName TEXT NOT NULL, MgPerMl REAL NOT NULL, CreatedAt DATETIME DEFAULT CURRENT_TIMESTAMP);
+            INSERT INTO FertilizerComponents (FertilizerId, ElementName, MgPerMl)
+            VALUES (@sulfate, 'K', 44.9), (@sulfate, 'Сера', 18.4), (@iron, 'Железо (хелат)', 5);
+            """, new { sulfate, iron });
+        db.Manager.CloseDatabase();
+
+        Assert.True(await db.Manager.OpenDatabaseAsync(db.DatabasePath));
+
+        var migrated = await db.Get<FertilizerUseCases>().GetAllFertilizers();
+        Assert.Equal([("K", 44.9), ("S", 18.4)],
+            migrated.Single(f => f.Id == sulfate).Components.Select(c => (c.Element.Symbol, c.MgPerMl)).Order());
+        Assert.Equal(("Fe", 5.0), migrated.Single(f => f.Id == iron).Components.Select(c => (c.Element.Symbol, c.MgPerMl)).Single());
+    }
+
+    [Fact]
     public async Task NewDatabaseFromTemplateKeepsReferenceListsAndEmptiesJournals()
     {
         using var db = await TestDatabase.CreateAsync();
@@ -64,13 +90,17 @@ public class DatabaseManagerTests
     }
 
     [Fact]
-    public async Task TemplateThatIsMissingCreatesNothing()
+    public async Task TemplateThatIsMissingOrTheNewFileItselfCreatesNothing()
     {
         using var db = await TestDatabase.CreateAsync();
         var newPath = db.PathOf("from-template.db");
 
         Assert.False(await db.Manager.CreateDatabaseFromTemplateAsync(newPath, db.PathOf("missing.db")));
         Assert.False(File.Exists(newPath));
+
+        // The file chosen for the new database is the template: the failed copy leaves it as it was.
+        Assert.False(await db.Manager.CreateDatabaseFromTemplateAsync(db.DatabasePath, db.DatabasePath));
+        Assert.True(await db.Manager.OpenDatabaseAsync(db.DatabasePath));
     }
 
     [Fact]

@@ -40,7 +40,7 @@ public class JournalTests
         Assert.Equal("исправлен", updated.Note);
         Assert.Equal([("Калий (K)", 12.0), ("Нитрат (NO₃)", 20.0)], updated.Results.Select(r => (r.TestType.Parameter, r.Value)));
 
-        var potassiumResult = (await waterTests.GetTestSessionsAsync(aquariumId)).First().Results.Single(r => r.TestTypeId == potassium.Id);
+        var potassiumResult = updated.Results.Single(r => r.TestTypeId == potassium.Id);
         await waterTests.DeleteTestAsync(potassiumResult.Id);
         Assert.Single((await waterTests.GetTestSessionByIdAsync(latest.Id)).Results);
 

@@ -260,7 +260,7 @@ public class Migration_001_AddElementsTable : MigrationBase
                 test.Parameter.Contains("Жёсткость общая", StringComparison.OrdinalIgnoreCase) ||
                 test.Parameter.Contains("CO₂", StringComparison.OrdinalIgnoreCase) ||
                 test.Parameter.Contains("Углекислый газ", StringComparison.OrdinalIgnoreCase) ||
-                test.Parameter.Contains("pH", StringComparison.OrdinalIgnoreCase) ||
+                test.Parameter.Contains("pH", StringComparison.Ordinal) ||
                 test.Parameter.Contains("Кислотность", StringComparison.OrdinalIgnoreCase))
             {
                 Log.Information($"Пропущен параметр '{test.Parameter}' (KH, GH, pH, CO₂ и т.д.)");
@@ -428,6 +428,11 @@ public class Migration_001_AddElementsTable : MigrationBase
             { "N", "NO₃" },
             { "Азот", "NO₃" },
             
+            // Нитрит
+            { "NO₂", "NO₂" },
+            { "NO2", "NO₂" },
+            { "Нитрит", "NO₂" },
+            
             // Фосфат
             { "PO₄", "PO₄" },
             { "PO4", "PO₄" },
@@ -462,7 +467,10 @@ public class Migration_001_AddElementsTable : MigrationBase
             { "Кальций", "Ca" },
             
             { "Cl", "Cl" },
-            { "Хлор", "Cl" }
+            { "Хлор", "Cl" },
+            
+            { "S", "S" },
+            { "Сера", "S" }
         };
 
         var transferred = 0;
@@ -473,18 +481,22 @@ public class Migration_001_AddElementsTable : MigrationBase
             // Находим соответствующий элемент
             string? elementSymbol = null;
             
-            // This is an exact dictionary lookup with case-insensitive keys, not a substring
-            // match. Names with extra text, such as "Железо (хелат)", find no entry and the row is
-            // dropped.
+            // An exact dictionary lookup with case-insensitive keys. A name with extra text, such
+            // as "Железо (хелат)", is then taken by its first word that the map knows.
             if (nameToSymbolMap.TryGetValue(oldComponent.ElementName, out var mappedSymbol))
             {
                 elementSymbol = mappedSymbol;
             }
+            else
+            {
+                elementSymbol = oldComponent.ElementName.Split([' ', '(', ')', ',', '/', '-'], StringSplitOptions.RemoveEmptyEntries)
+                    .Select(word => nameToSymbolMap.GetValueOrDefault(word))
+                    .FirstOrDefault(symbol => symbol != null);
+            }
             
             // A row is carried over only when its symbol maps both here and in elementMapping.
             // Anything else is logged and skipped, so the rows whose original Id is dropped are
-            // lost when the old table is dropped below. Sulfur ("S") has no entry in this map, so
-            // sulfur components are always skipped.
+            // lost when the old table is dropped below.
             if (elementSymbol != null && elementMapping.TryGetValue(elementSymbol, out var elementId))
             {
                 // Id is not copied, so surviving rows get fresh autoincrement ids. Any outside

@@ -45,7 +45,7 @@ public class WaterTestRepository : IWaterTestRepository
         await using var connection = await _databaseManager.GetOpenConnectionAsync();
         const string sql = @"
             SELECT s.*, 
-       r.Id as ResultId, r.TestTypeId, r.Value, 
+       r.Id, r.TestTypeId, r.Value, 
        t.*,
        e.Id AS ElementId, e.Symbol, e.Name, e.CreatedAt
 FROM WaterTestSessions s
@@ -85,7 +85,7 @@ ORDER BY t.Parameter";
                     return existingSession;
                 },
                 new { SessionId = sessionId },
-                splitOn: "ResultId,Id"
+                splitOn: "Id,Id"
             );
 
             // Returns null when no session matches the id, since the callback then never runs.

@@ -96,6 +96,9 @@ public class DatabaseManager : IDatabaseManager, IDisposable
     {
         try
         {
+            // The connection open now is closed first, so it and its file are not left behind.
+            CloseDatabase();
+
             // The result of deleting is not checked. If the file stays locked, the write below
             // throws and the catch closes the database.
             if (File.Exists(filePath))
@@ -663,10 +666,12 @@ public class DatabaseManager : IDatabaseManager, IDisposable
             // 2. Закрываем текущее соединение
             CloseDatabase();
 
+            var copied = false;
             try
             {
                 // 3. Создаём копию шаблона
                 File.Copy(templateFilePath, newFilePath, overwrite: true);
+                copied = true;
                 Log.Information("Файл БД скопирован: {TemplateFilePath} -> {NewFilePath}", 
                     templateFilePath, newFilePath);
 
@@ -681,7 +686,9 @@ public class DatabaseManager : IDatabaseManager, IDisposable
                 }
 
                 // 5. Очищаем журнальные таблицы
-                await ClearJournalTablesAsync();
+                // A failure is thrown, so the catch below removes the copy as for any other error.
+                if (!await ClearJournalTablesAsync())
+                    throw new InvalidOperationException("Не удалось очистить журнальные таблицы");
 
                 Log.Information("База данных успешно создана из шаблона: {NewFilePath}", newFilePath);
                 return true;
@@ -690,9 +697,10 @@ public class DatabaseManager : IDatabaseManager, IDisposable
             {
                 Log.Error(ex, "Ошибка при создании базы из шаблона");
                 CloseDatabase();
-                // Removes the partial copy. If the file is still locked, the retries give up
-                // quietly.
-                TryDeleteFile(newFilePath);
+                // Removes the copy, and only a copy: when the copy itself failed, newFilePath may be
+                // the template or another file of the user's. If the file is still locked, the
+                // retries give up quietly.
+                if (copied) TryDeleteFile(newFilePath);
                 return false;
             }
         }
@@ -853,7 +861,8 @@ public class DatabaseManager : IDatabaseManager, IDisposable
             File.Copy(sourcePath, destinationPath, true);
 
             // Переподключаемся к оригинальной базе
-            await OpenDatabaseAsync(sourcePath);
+            if (!await OpenDatabaseAsync(sourcePath))
+                return false;
             
             Log.Information("БД скопирована в: {DestinationPath}", destinationPath);
             
