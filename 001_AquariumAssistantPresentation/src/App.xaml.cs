@@ -18,7 +18,15 @@ public partial class App : System.Windows.Application
     private void Application_Startup(object sender, StartupEventArgs e)
     {
         _serviceLocator = new ApplicationServiceLocator();
-        _serviceLocator.GetService<AppUpdater>().PerformMigrations();
+        try
+        {
+            _serviceLocator.GetService<AppUpdater>().PerformMigrations();
+        }
+        catch (Exception)
+        {
+            // Logged by PerformMigrations. The program still starts: the main window tries the
+            // last database itself and stays without one when it cannot be opened.
+        }
 
         var waterTestUseCases = _serviceLocator.GetService<WaterTestUseCases>();
         var databaseManager = _serviceLocator.GetService<IDatabaseManager>();

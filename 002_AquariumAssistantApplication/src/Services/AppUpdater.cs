@@ -39,9 +39,9 @@ namespace AquariumAssistant.Application.Services
 
                 // Временно подключаемся к существующей базе
                 var migrationConnection = _databaseManager.GetLastDatabasePath();
-                // The returned task is not awaited, so errors raised inside it do not reach the
-                // catch below.
-                _databaseManager.CreateConnectionAsync(_databasePath);
+                // Waited for and closed again, so an error opening the file reaches the catch
+                // below before true is returned.
+                using var connection = _databaseManager.CreateConnectionAsync(_databasePath).GetAwaiter().GetResult();
 
                 return true;
             }
