@@ -113,9 +113,10 @@ public partial class FertilizersWindow : Window, INotifyPropertyChanged
             FertilizersListBox.ItemsSource = Fertilizers;
             if (Fertilizers.Count > 0)
             {
-                // This assigns the field directly, so no PropertyChanged is raised and the list's
-                // SelectedItem is not set; the details panel keeps whatever it showed before.
-                _selectedFertilizer = Fertilizers.First();
+                // The list selects the fertilizer shown before the reload, else the first one, and
+                // SelectionChanged makes it SelectedFertilizer, so the panel and Save or Delete
+                // act on the same record.
+                FertilizersListBox.SelectedItem = Fertilizers.FirstOrDefault(f => f.Id == _selectedFertilizer?.Id) ?? Fertilizers.First();
             }
         }
         catch (Exception ex)
@@ -209,8 +210,10 @@ public partial class FertilizersWindow : Window, INotifyPropertyChanged
             try
             {
                 await _fertilizerUseCases.DeleteFertilizer(SelectedFertilizer.Id);
-                // The item leaves the list only after the stored delete succeeds.
+                // The item leaves the list only after the stored delete succeeds, and is no longer
+                // the one that Save or Delete act on.
                 Fertilizers.Remove(SelectedFertilizer);
+                SelectedFertilizer = null;
             }
             catch (Exception ex)
             {

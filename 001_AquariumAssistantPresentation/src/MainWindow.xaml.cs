@@ -89,12 +89,22 @@ namespace AquariumAssistant.Presentation
             // The backup goes next to the last opened database with ".backup" appended, for
             // example "tank.db" gives "tank.db.backup".
             string dbPath = _databaseManager.GetLastDatabasePath() + ".backup";
-            await BackupAsync(dbPath);
-            MessageBox.Show(
-                        $"База данных успешно сохранена в файл {dbPath}",
-                        "Успех",
-                        MessageBoxButton.OK,
-                        MessageBoxImage.Information);
+            try
+            {
+                if (await BackupAsync(dbPath))
+                    MessageBox.Show(
+                                $"База данных успешно сохранена в файл {dbPath}",
+                                "Успех",
+                                MessageBoxButton.OK,
+                                MessageBoxImage.Information);
+                else
+                    MessageBox.Show("Не удалось сохранить базу данных.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Ошибка при сохранении базы данных:\n{ex.Message}",
+                              "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
         public async Task<bool> BackupAsync(string originalPath)
         {
@@ -401,6 +411,8 @@ private async void AquariumComboBox_SelectionChanged(object sender, SelectionCha
             try
             {
                 var logs = await _maintenanceUseCases.GetAllMaintenancesAsync(aquariumId);
+                // A load for an aquarium that is no longer selected leaves the grid to the newer one.
+                if ((AquariumComboBox.SelectedItem as Aquarium)?.Id != aquariumId) return;
 
                 // Создаём анонимные объекты для отображения с названиями удобрений вместо ID
                 var displayLogs = logs.Select(log => new
@@ -429,6 +441,7 @@ private async void AquariumComboBox_SelectionChanged(object sender, SelectionCha
             try
             {
                 var testSessions = await _waterTestUseCases.GetTestSessionsAsync(aquariumId);
+                if ((AquariumComboBox.SelectedItem as Aquarium)?.Id != aquariumId) return;
 
                 // Создаём плоский список результатов тестов для отображения
                 var displayTests = new List<object>();
@@ -724,6 +737,12 @@ private async void AquariumComboBox_SelectionChanged(object sender, SelectionCha
 
         private void RecomendationButton_Click(object sender, RoutedEventArgs e)
         {
+            if (!_databaseManager.IsDatabaseAvailable)
+                return;
+
+            if (!CheckAquariumsExist())
+                return;
+
             var selectedAquarium = AquariumComboBox.SelectedItem as Aquarium;
             // Started without awaiting. Errors are caught and shown inside the method.
             _ = ShowFertilizationRecommendations(selectedAquarium);

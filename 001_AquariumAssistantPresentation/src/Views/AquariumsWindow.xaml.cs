@@ -237,11 +237,9 @@ namespace AquariumAssistant.Presentation.Views
                 if (aquarium.Id == 0)
                 {
                     await _aquariumUseCases.AddAquarium(aquarium);
-                    // The new Id is found by reading all tanks back and taking the first one with
-                    // the same name.
-                    var allAquariums = await _aquariumUseCases.GetAllAquariums();
-                    var addedAquarium = allAquariums.First(a => a.Name == aquarium.Name);
-                    SelectedAquarium.Id = addedAquarium.Id;
+                    // AddAquarium writes the stored Id back into the tank it was given; names may
+                    // repeat, so the Id is not looked up by name.
+                    SelectedAquarium.Id = aquarium.Id;
                 }
                 else
                 {

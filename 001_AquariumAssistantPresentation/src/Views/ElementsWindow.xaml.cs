@@ -141,6 +141,9 @@ namespace AquariumAssistant.Presentation.Views
                 // UpdateAsync.
                 if (SelectedElement.Id == 0)
                 {
+                    // The entry being saved, kept in case another one is selected while the calls
+                    // below await.
+                    var newElement = SelectedElement;
                     // Проверяем, не существует ли уже элемент с таким символом
                     var existingElement = await _elementUseCases.GetBySymbolAsync(elementEntity.Symbol);
                     if (existingElement != null)
@@ -157,7 +160,9 @@ namespace AquariumAssistant.Presentation.Views
                     var id = await _elementUseCases.AddAsync(elementEntity);
                     // With the stored Id in place, the next save updates instead of adding, and
                     // delete is allowed.
-                    SelectedElement.Id = id;
+                    newElement.Id = id;
+                    // An entry typed in after the list was emptied is not in it yet.
+                    if (!_elements.Contains(newElement)) _elements.Add(newElement);
                     // The change is raised again so that bindings through SelectedElement read the
                     // new Id.
                     OnPropertyChanged(nameof(SelectedElement));
@@ -198,10 +203,13 @@ namespace AquariumAssistant.Presentation.Views
             {
                 try
                 {
-                    await _elementUseCases.DeleteAsync(SelectedElement.Id);
+                    // The entry being deleted, kept in case another one is selected while the call
+                    // awaits.
+                    var deletedElement = SelectedElement;
+                    await _elementUseCases.DeleteAsync(deletedElement.Id);
                     // The entry is removed from the list only after the stored delete succeeds. On
                     // failure the list is unchanged.
-                    _elements.Remove(SelectedElement);
+                    _elements.Remove(deletedElement);
                     
                     if (_elements.Any())
                     {

@@ -21,6 +21,11 @@ namespace AquariumAssistant.Presentation.Views
         private readonly List<Maintenance> _fertilizationsAfterTest;
         private readonly List<Fertilizer> _allFertilizers;
         private Dictionary<int, double> _selectedFertilizersConcentrations = new Dictionary<int, double>();
+        /// <summary>
+        /// Set while this window rescales the doses of options, so that only a dose the user
+        /// enters selects its option.
+        /// </summary>
+        private bool _isRescalingOptions;
 
         private readonly FertilizationRecommendationViewModel _viewModel;
 
@@ -440,11 +445,11 @@ namespace AquariumAssistant.Presentation.Views
             if (string.IsNullOrEmpty(symbol))
                 return null;
 
-            // The parameter match is a case-insensitive substring test. Any parameter text that
-            // contains the symbol counts, and the first such result is taken.
+            // The parameter match is a case-insensitive whole-word test, so "Кальций (Ca)" counts
+            // for Ca and a word that merely holds its letters does not; the first result is taken.
             return _testResults.FirstOrDefault(tr =>
                 tr.TestType?.Element?.Symbol == symbol ||
-                tr.TestType?.Parameter?.ToLower().Contains(symbol.ToLower()) == true);
+                System.Text.RegularExpressions.Regex.IsMatch(tr.TestType?.Parameter ?? "", $@"\b{System.Text.RegularExpressions.Regex.Escape(symbol)}\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
         }
 
         private void OnFertilizerOptionChanged(object sender, PropertyChangedEventArgs e)
@@ -452,7 +457,7 @@ namespace AquariumAssistant.Presentation.Views
             if (!(sender is FertilizerOption option))
                 return;
 
-            if (e.PropertyName == nameof(FertilizerOption.RequiredMl))
+            if (e.PropertyName == nameof(FertilizerOption.RequiredMl) && !_isRescalingOptions)
             {
                 // Keeps selection tied to the dose. A positive amount selects the option and zero
                 // or less deselects it.
@@ -569,7 +574,9 @@ namespace AquariumAssistant.Presentation.Views
                         (recommendation.Deficit * _viewModel.Volume) / fertOption.Component.MgPerMl,
                         1);
 
+                    _isRescalingOptions = true;
                     fertOption.RequiredMl = newRequiredMl;
+                    _isRescalingOptions = false;
                 }
             }
         }
@@ -619,6 +626,7 @@ namespace AquariumAssistant.Presentation.Views
             recommendation.CurrentValue = Math.Round(newTotal, 2);
             recommendation.Deficit = Math.Round(recommendation.TargetValue - newTotal, 2);
 
+            _isRescalingOptions = true;
             foreach (var fertOption in recommendation.FertilizerOptions)
             {
                 if (recommendation.HasDeficit && fertOption.Component?.MgPerMl > 0)
@@ -633,6 +641,7 @@ namespace AquariumAssistant.Presentation.Views
                     fertOption.RequiredMl = 0;
                 }
             }
+            _isRescalingOptions = false;
         }
         /// <summary>
         /// Only options that are both selected and have a positive amount are recorded. The user
@@ -774,9 +783,10 @@ namespace AquariumAssistant.Presentation.Views
             var textBox = sender as TextBox;
             var option = textBox?.DataContext as FertilizerOption;
 
-            // Text that does not parse with the current culture is ignored, and the option keeps
-            // its previous amount.
-            if (option != null && double.TryParse(textBox.Text, out double newMl))
+            // Either ',' or '.' is read as the decimal separator, whatever the culture. Text that
+            // does not parse is ignored, and the option keeps its previous amount. Text that the
+            // binding shows for a rescaled dose is not the user's and is passed over.
+            if (option != null && !_isRescalingOptions && double.TryParse(textBox.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double newMl))
             {
                 option.RequiredMl = newMl;
 

@@ -24,6 +24,11 @@ namespace AquariumAssistant.Presentation.Views
         private ObservableCollection<Fertilizer> _fertilizers = new ObservableCollection<Fertilizer>();
 
         private FertilizationViewModel _viewModel = new FertilizationViewModel();
+        private readonly Task _loadTask;
+        /// <summary>
+        /// Counts the calculations started, so one that finishes after a newer one shows nothing.
+        /// </summary>
+        private int _calculationCount;
         /// <summary>
         /// Replacing the view model moves the RequestCalculationUpdate subscription to the new
         /// instance. Only the current one can trigger a recalculation, and a replaced one no longer
@@ -74,7 +79,7 @@ namespace AquariumAssistant.Presentation.Views
             ViewModel.RequestCalculationUpdate += OnRequestCalculationUpdate;
 
             // Загружаем данные асинхронно
-            LoadDataAsync(selectedAquarium);
+            _loadTask = LoadDataAsync(selectedAquarium);
         }
 
         private void OnRequestCalculationUpdate()
@@ -83,9 +88,10 @@ namespace AquariumAssistant.Presentation.Views
         }
 
         /// <summary>
-        /// This is async void and nothing awaits it, so every failure must be caught inside.
+        /// The constructor keeps its task for SetEditData, which selects items of these lists.
+        /// Every failure is caught inside.
         /// </summary>
-        private async void LoadDataAsync(Aquarium? selectedAquarium)
+        private async Task LoadDataAsync(Aquarium? selectedAquarium)
         {
             try
             {
@@ -125,8 +131,10 @@ namespace AquariumAssistant.Presentation.Views
             ViewModel.EditRecordId = recordId;
 
             // Устанавливаем выбранные значения в ComboBox
-            Dispatcher.BeginInvoke(new Action(() =>
+            // The callback first waits for the constructor's load, so both lists are filled.
+            Dispatcher.BeginInvoke(new Action(async () =>
             {
+                await _loadTask;
                 if (_aquariums != null)
                 {
                     var aquarium = _aquariums.FirstOrDefault(a => a.Id == ViewModel.AquariumId);
@@ -181,6 +189,7 @@ namespace AquariumAssistant.Presentation.Views
         /// </summary>
         private async void UpdateCalculation()
         {
+            var calculation = ++_calculationCount;
             if (ViewModel.AquariumId == 0 || ViewModel.FertilizerId == 0 || ViewModel.AmountValue <= 0)
             {
                 ViewModel.Concentrations = new ObservableCollection<string>();
@@ -203,6 +212,7 @@ namespace AquariumAssistant.Presentation.Views
             {
                 // Получаем компоненты удобрения
                 var components = await _fertilizerUseCases.GetFertilizerComponents(ViewModel.FertilizerId);
+                if (calculation != _calculationCount) return;
 
                 if (!components.Any())
                 {
@@ -354,14 +364,16 @@ namespace AquariumAssistant.Presentation.Views
             {
                 // A typed '.' or ',' is replaced by the current culture's decimal separator at the
                 // caret, for example ',' under ru-RU, so both keys give the same text. Assigning
-                // Text updates the bound Amount at once.
+                // Text updates the bound Amount at once. Assigning Text puts the caret at the start,
+                // so it is put back after the separator.
                 if (e.Text == "." || e.Text == ",")
                 {
                     // Предотвращаем стандартный ввод и вставляем правильный разделитель
                     e.Handled = true;
                     var separator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-                    textBox.Text = textBox.Text.Insert(textBox.CaretIndex, separator);
-                    textBox.CaretIndex = textBox.CaretIndex + separator.Length;
+                    var caretIndex = textBox.CaretIndex;
+                    textBox.Text = textBox.Text.Insert(caretIndex, separator);
+                    textBox.CaretIndex = caretIndex + separator.Length;
                 }
             }
         }

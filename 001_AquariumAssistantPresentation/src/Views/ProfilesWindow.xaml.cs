@@ -155,11 +155,14 @@ public partial class ProfilesWindow : Window, INotifyPropertyChanged
 
         try
         {
-            var profile = await _profileUseCases.GetByIdAsync(SelectedProfile.Id);
+            // The profile whose elements are fetched, kept in case another one is selected while
+            // the call awaits.
+            var selectedProfile = SelectedProfile;
+            var profile = await _profileUseCases.GetByIdAsync(selectedProfile.Id);
             // When nothing comes back, the profile keeps the element list it already had.
             if (profile?.ProfileElements != null)
             {
-                SelectedProfile.ProfileElements = new ObservableCollection<ProfileElementViewModel>(
+                selectedProfile.ProfileElements = new ObservableCollection<ProfileElementViewModel>(
                     profile.ProfileElements.Select(pe => new ProfileElementViewModel
                     {
                         Id = pe.Id,

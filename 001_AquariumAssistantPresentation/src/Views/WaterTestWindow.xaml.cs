@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -16,6 +17,7 @@ namespace AquariumAssistant.Presentation.Views
         private readonly AquariumUseCases _aquariumUseCases;
         private WaterTestViewModel ViewModel => (WaterTestViewModel)DataContext;
         private int? _editSessionId = null;
+        private readonly Task _loadTask;
 
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
@@ -29,7 +31,7 @@ namespace AquariumAssistant.Presentation.Views
             ViewModel.SelectedAquarium = selectedAquarium;
             // The load is started without awaiting because a constructor cannot await; its
             // exceptions are caught and shown inside LoadDataAsync, so none are lost.
-            _ = LoadDataAsync();
+            _loadTask = LoadDataAsync();
         }
 
         private async Task LoadDataAsync()
@@ -167,7 +169,10 @@ namespace AquariumAssistant.Presentation.Views
         private void AddTest()
         {
             ViewModel.Value = ViewModel.Value.Replace('.', ',');
-            if (ViewModel.SelectedTestType == null || !double.TryParse(ViewModel.Value, out double value))
+            // The comma is read as the decimal separator whatever the culture, never as a group
+            // separator.
+            if (ViewModel.SelectedTestType == null ||
+                !double.TryParse(ViewModel.Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
             {
                 MessageBox.Show("Выберите тест и введите значение", "Ошибка",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -269,12 +274,12 @@ namespace AquariumAssistant.Presentation.Views
         }
 
         /// <summary>
-        /// This awaits its own load so Aquariums and TestTypes are filled before the session values
-        /// are copied and matched below.
+        /// This awaits the constructor's load so Aquariums and TestTypes are filled before the
+        /// session values are copied and matched below, and no later load replaces them.
         /// </summary>
         public async void SetEditData(WaterTestViewModel viewModel, int sessionId, int recordId)
         {
-            await LoadDataAsync();
+            await _loadTask;
 
             ViewModel.SelectedAquarium = viewModel.SelectedAquarium;
             ViewModel.TestDate = viewModel.TestDate;
