@@ -27,8 +27,8 @@ public abstract class ViewModelBase : System.ComponentModel.INotifyPropertyChang
     }
 
     /// <summary>
-    /// Reads a number typed with either ',' or '.' as the decimal separator.
+    /// Reads a number typed with either ',' or '.' as the decimal separator, in any culture.
     /// </summary>
-    protected static bool TryReadNumber(string? text, out double value) =>
+    internal static bool TryReadNumber(string? text, out double value) =>
         double.TryParse(text?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
 }

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using AquariumAssistant.Application.UseCases;
 using AquariumApp.ViewModels;
+using AquariumAssistant.Presentation.ViewModels;
 using AquariumAssistant.Domain.Entities;
 using AquariumAssistant.Domain.Models;
 
@@ -786,7 +787,7 @@ namespace AquariumAssistant.Presentation.Views
             // Either ',' or '.' is read as the decimal separator, whatever the culture. Text that
             // does not parse is ignored, and the option keeps its previous amount. Text that the
             // binding shows for a rescaled dose is not the user's and is passed over.
-            if (option != null && !_isRescalingOptions && double.TryParse(textBox.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double newMl))
+            if (option != null && !_isRescalingOptions && ViewModelBase.TryReadNumber(textBox.Text, out double newMl))
             {
                 option.RequiredMl = newMl;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -171,8 +170,7 @@ namespace AquariumAssistant.Presentation.Views
             ViewModel.Value = ViewModel.Value.Replace('.', ',');
             // The comma is read as the decimal separator whatever the culture, never as a group
             // separator.
-            if (ViewModel.SelectedTestType == null ||
-                !double.TryParse(ViewModel.Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
+            if (ViewModel.SelectedTestType == null || !ViewModelBase.TryReadNumber(ViewModel.Value, out double value))
             {
                 MessageBox.Show("Выберите тест и введите значение", "Ошибка",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
