@@ -88,12 +88,12 @@ namespace AquariumAssistant.Presentation
         {
             // The backup goes next to the last opened database with ".backup" appended, for
             // example "tank.db" gives "tank.db.backup".
-            string dbPath = _databaseManager.GetLastDatabasePath() + ".backup";
+            string backupPath = _databaseManager.GetLastDatabasePath() + ".backup";
             try
             {
-                if (await BackupAsync(dbPath))
+                if (await BackupAsync(backupPath))
                     MessageBox.Show(
-                                $"База данных успешно сохранена в файл {dbPath}",
+                                $"База данных успешно сохранена в файл {backupPath}",
                                 "Успех",
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Information);
@@ -106,9 +106,9 @@ namespace AquariumAssistant.Presentation
                               "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
-        public async Task<bool> BackupAsync(string originalPath)
+        public async Task<bool> BackupAsync(string backupPath)
         {
-            return await _databaseManager.BackupDatabaseAsync(originalPath);
+            return await _databaseManager.BackupDatabaseAsync(backupPath);
         }
 
         private async void CreateDbButton_Click(object sender, RoutedEventArgs e)
@@ -418,7 +418,7 @@ private async void AquariumComboBox_SelectionChanged(object sender, SelectionCha
                 var displayLogs = logs.Select(log => new
                 {
                     log.Id,
-                    LogDate = log.LogDate.ToLocalTime(), // В методе LoadMaintenanceLogsAsync
+                    LogDate = log.LogDate.ToLocalTime(),
                     LogType = log.LogType,
                     FertilizerName = log.FertilizerName,
                     log.Amount,
@@ -723,12 +723,12 @@ private async void AquariumComboBox_SelectionChanged(object sender, SelectionCha
                 return;
 
             var selectedAquarium = AquariumComboBox.SelectedItem as Aquarium;
-            var waterTestWindow = new UfeGhCaMgTestWindow(_waterTestUseCases, _aquariumUseCases, selectedAquarium)
+            var ufeTestWindow = new UfeGhCaMgTestWindow(_waterTestUseCases, _aquariumUseCases, selectedAquarium)
             {
                 Owner = this,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
-            if (waterTestWindow.ShowDialog() == true)
+            if (ufeTestWindow.ShowDialog() == true)
             {
                 ShowFertilizationRecommendations(selectedAquarium);
             }
@@ -1035,8 +1035,8 @@ private async void AquariumComboBox_SelectionChanged(object sender, SelectionCha
 
         private async void DeleteWaterTestButton_Click(object sender, RoutedEventArgs e)
         {
-            // The Tag here is the result Id from the grid row, despite the variable's name.
-            if (sender is Button button && button.Tag is int testSessionId)
+            // The Tag here is the result Id from the grid row.
+            if (sender is Button button && button.Tag is int testId)
             {
                 var result = MessageBox.Show("Вы уверены, что хотите удалить этот тест воды?",
                                             "Подтверждение удаления", MessageBoxButton.YesNo, MessageBoxImage.Warning);
@@ -1045,12 +1045,12 @@ private async void AquariumComboBox_SelectionChanged(object sender, SelectionCha
                 {
                     try
                     {
-                        var testSession = await _waterTestUseCases.GetTestSessionByTestIdAsync(testSessionId);
+                        var testSession = await _waterTestUseCases.GetTestSessionByTestIdAsync(testId);
                         // With several results only the chosen test is deleted. The last remaining
                         // result removes the whole session, so no session is left without results.
                         if (testSession.Results.Count > 1)
                         {
-                            await _waterTestUseCases.DeleteTestAsync(testSessionId);
+                            await _waterTestUseCases.DeleteTestAsync(testId);
                         }
                         else
                         {

@@ -268,16 +268,15 @@ public class ProfileRepository : IProfileRepository
             // Add new elements
             if (elementsToAdd.Any())
             {
-                // The command still carries the name updateElementSql, but it inserts rows. It
-                // returns each new row id from the same connection.
-                var updateElementSql = @"
+                // Returns each new row id from the same connection.
+                var insertElementSql = @"
                 INSERT INTO ProfileElements (ProfileId, ElementId, Amount)
                 VALUES (@ProfileId, @ElementId, @Amount);
                 SELECT last_insert_rowid();";
                 
                 foreach (var element in elementsToAdd)
                 {
-                    var elementId = await connection.ExecuteScalarAsync<int>(updateElementSql, 
+                    var elementId = await connection.ExecuteScalarAsync<int>(insertElementSql, 
                         new { 
                             ProfileId = profile.Id, 
                             ElementId = element.ElementId,

@@ -445,7 +445,7 @@ public class DatabaseManager : IDatabaseManager, IDisposable
     {
         if (!IsDatabaseConnected) return;
 
-        var sqlQueryList =
+        var defaultTestTypes =
             new[]
             {
                 ("Углекислый газ (CO₂)", "мг/л", 15.0, 30.0),
@@ -464,7 +464,7 @@ public class DatabaseManager : IDatabaseManager, IDisposable
                 ("Медь (Cu)", "мг/л", 0.01, 0.05),
             };
 
-        foreach (var (param, unit, min, max) in sqlQueryList)
+        foreach (var (param, unit, min, max) in defaultTestTypes)
         {
             // Parameter is UNIQUE, so INSERT OR IGNORE leaves an existing row with the same name
             // untouched instead of failing.
@@ -567,7 +567,7 @@ public class DatabaseManager : IDatabaseManager, IDisposable
                 (8, "Mo", 0.0718),
             ];
 
-            foreach (var (fertId, element, milligramms) in components)
+            foreach (var (fertId, element, mgPerMl) in components)
             {
                 // Component rows name their fertilizer by position in defaultFertilizers, so 1 is
                 // the first entry and 8 the last; any row whose number is past the count of
@@ -579,7 +579,7 @@ public class DatabaseManager : IDatabaseManager, IDisposable
                                        VALUES (@FertilizerId, @ElementName, @MgPerMl)
                                    """;
                     
-                var values = new { FertilizerId = fertId, ElementName = element, MgPerMl = milligramms };
+                var values = new { FertilizerId = fertId, ElementName = element, MgPerMl = mgPerMl };
                 await _connection.ExecuteAsync(sql, values);
             }
             await transaction.CommitAsync();

@@ -78,13 +78,13 @@ public class UfeGhCaMgTestViewModel : ViewModelBase
             !int.TryParse(caTitrantRemainder, out var caRemainder))
             return result;
 
-        double delenie = ghRemainder / 100.0;
-        double delenieCa = caRemainder / 100.0;
+        double ghRemainderShare = ghRemainder / 100.0;
+        double caRemainderShare = caRemainder / 100.0;
         // The high-hardness option doubles the GH factor.
-        double ukGh = isHighHardness ? 40 : 20;
+        double ghFactor = isHighHardness ? 40 : 20;
 
-        result.Gh = Math.Round((1 - delenie) * ukGh, 2);
-        result.Ca = Math.Round((1 - delenieCa) * 143, 2);
+        result.Gh = Math.Round((1 - ghRemainderShare) * ghFactor, 2);
+        result.Ca = Math.Round((1 - caRemainderShare) * 143, 2);
         result.Mg = Math.Round(result.Gh * 4.36 - result.Ca * 0.61, 2);
 
         return result;
