@@ -38,7 +38,6 @@ namespace AquariumAssistant.Application.Services
                 }
 
                 // Временно подключаемся к существующей базе
-                var migrationConnection = _databaseManager.GetLastDatabasePath();
                 // Waited for and closed again, so an error opening the file reaches the catch
                 // below before true is returned.
                 using var connection = _databaseManager.CreateConnectionAsync(_databasePath).GetAwaiter().GetResult();

@@ -27,14 +27,14 @@ namespace AquariumAssistant.Application.UseCases
         {
             // A profile id of 0 is stored as null, so an aquarium with no owner is never linked to
             // a missing profile with id 0. This mutates the caller's object.
-            if (aquarium.ProfileId == 0) aquarium.ProfileId = null; // <-- Fix ID=0
+            if (aquarium.ProfileId == 0) aquarium.ProfileId = null;
             await _aquariumRepository.AddAsync(aquarium);
         }
 
         public async Task UpdateAquarium(Aquarium aquarium)
         {
             // Same rule as on add, so an update cannot reintroduce id 0 as a profile link.
-            if (aquarium.ProfileId == 0) aquarium.ProfileId = null; // <-- Fix ID=0
+            if (aquarium.ProfileId == 0) aquarium.ProfileId = null;
             await _aquariumRepository.UpdateAsync(aquarium);
         }
 

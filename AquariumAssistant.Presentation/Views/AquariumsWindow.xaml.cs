@@ -137,7 +137,7 @@ namespace AquariumAssistant.Presentation.Views
                     Volume = a.Volume,
                     DefaultWaterChangePercent = a.DefaultWaterChangePercent,
                     Description = a.Description ?? string.Empty,
-                    ProfileId = a.ProfileId != null ? a.ProfileId : (int?)null
+                    ProfileId = a.ProfileId
                 }));
 
                 // The collection instance was just replaced, so the list must be pointed at the

@@ -200,7 +200,6 @@ public partial class ProfilesWindow : Window, INotifyPropertyChanged
     private void AmountTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
         var textBox = sender as TextBox;
-        var newText = textBox.Text.Insert(textBox.SelectionStart, e.Text);
 
         // Only digits and the two separator characters get through; everything else typed is
         // swallowed.
@@ -228,8 +227,7 @@ public partial class ProfilesWindow : Window, INotifyPropertyChanged
         {
             e.Handled = true;
             var caretPosition = textBox.SelectionStart;
-            var period = textBox.Text.Insert(caretPosition, ".");
-            textBox.Text = period;
+            textBox.Text = textBox.Text.Insert(caretPosition, ".");
             textBox.CaretIndex = caretPosition + 1;
         }
     }
@@ -485,7 +483,7 @@ public partial class ProfilesWindow : Window, INotifyPropertyChanged
         Amount = profileElement.Amount;
         IsEditingElement = true;
 
-        // Prokrutka k elementu v DataGrid
+        // Прокрутка к элементу в DataGrid
         ProfileElementsDataGrid.ScrollIntoView(profileElement);
         ProfileElementsDataGrid.SelectedItem = profileElement;
     }
