@@ -11,9 +11,9 @@ namespace AquariumApp.ViewModels;
 public class ElementRecommendation : ViewModelBase
 {
     /// <summary>
-    /// Deficits up to this much are taken as rounding, as in the window's calculation.
+    /// Deficits up to this much are taken as rounding, here and in the window's calculation.
     /// </summary>
-    private const double DeficitTolerance = 0.01;
+    public const double DeficitTolerance = 0.01;
 
     private Element _element = null!;
     private double _currentValue;

@@ -327,11 +327,11 @@ namespace AquariumAssistant.Presentation.Views
 
                 // A tolerance of 0.01 mg/l absorbs rounding to two decimals. Differences inside it
                 // produce neither a dose nor an overdose warning.
-                if (deficit > 0.01) 
+                if (deficit > ElementRecommendation.DeficitTolerance) 
                 {
                     await FindFertilizerOptionsAsync(recommendation, deficit);
                 }
-                else if (deficit < -0.01) 
+                else if (deficit < -ElementRecommendation.DeficitTolerance) 
                 {
                     _viewModel.Warnings.Add(
                         $"⚠️ {element.Name} ({element.Symbol}): {currentTotal:F2} мг/л при норме {targetValue:F2} мг/л " +
